@@ -259,7 +259,10 @@ namespace wusaExecutorNet
 
         private static void closeLogFile()
         {
-            _logfile.Close();
+            if (_logfile != null)
+            {
+                _logfile.Close();
+            }
         }
 
         private static bool doesnotApply(string xmlLogFile)
