@@ -87,5 +87,26 @@ namespace wusaExecutorNet.Tests
             Assert.Equal(255, exitCode);
             Assert.Contains("Unable to find/create log directory", output);
         }
+
+        [Fact]
+        public void InstallsDriverPackage()
+        {
+            string inf = Package("driver.inf", "[Version]\nSignature=\"$Windows NT$\"\n");
+            string logs = Path.Combine(_dir, "logs");
+            var (exitCode, output) = Run("-pnputil", inf, logs);
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Driver package added successfully.", output);
+            string log = File.ReadAllText(Path.Combine(logs, "dorvaRex.log"));
+            Assert.Contains("Processing inf: " + inf, log);
+            Assert.Contains("Driver package added successfully.", log);
+        }
+
+        [Fact]
+        public void FileThatIsNoDriverPackageFails()
+        {
+            var (exitCode, output) = Run("-pnputil", Package("notes.inf", "no driver here"), Path.Combine(_dir, "logs"));
+            Assert.Equal(255, exitCode);
+            Assert.Contains("Adding the driver package failed : not a driver package.", output);
+        }
     }
 }
